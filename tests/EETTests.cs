@@ -73,9 +73,14 @@ namespace Tests
     [InlineData("1022", "EETURL=", "")]
     [InlineData("1023", "", "POKL=")]
     [InlineData("1024", "EETCRF=FIL;PFX;spatne", "")]
-    public void ConfigurationErrorsGiveResult2(string parKod, string parConfig, string parData)
+    [InlineData("1021", "", "", "EET=")]
+    [InlineData("1022", "", "", "EETURL=")]
+    [InlineData("1022", "", "", "EETID=")]
+    public void ConfigurationErrorsGiveResult2(string parKod, string parConfig, string parData, string parBez = null)
     {
-      var res = Vysledek(EET.EET.EETWeb(Config("http://127.0.0.1:1/eet/v3", parConfig.Replace("PFX", Pfx) + NL), Data(parData + NL)));
+      // parBez drops the config line that starts with it.
+      var config = Config("http://127.0.0.1:1/eet/v3", parConfig.Replace("PFX", Pfx) + NL).Split(new[] { NL }, StringSplitOptions.None).Where(l => parBez == null || !l.StartsWith(parBez));
+      var res = Vysledek(EET.EET.EETWeb(string.Join(NL, config), Data(parData + NL)));
 
       Assert.Equal("2", res["RESULT"]);
       Assert.StartsWith(parKod + ";", res["ERREET"]);
@@ -83,7 +88,7 @@ namespace Tests
     }
 
     [Fact]
-    public void UnreachableServerFallsBackToResult1WithCodes()
+    public void ServerFailureFallsBackToResult1WithCodes()
     {
       var res = Vysledek(EET.EET.EETWeb(Config("http://127.0.0.1:1/eet/v3"), Data("RZ=0" + NL)));
 
@@ -91,6 +96,11 @@ namespace Tests
       Assert.StartsWith("1026;ERROR VYSTUP: ", res["ERREET"]);
       Assert.Equal(44, res["BKP"].Length);
       Assert.True(res.ContainsKey("PKP"));
+
+      // Well-formed XML without Odpoved: the EEZ stand-in's answer.
+      res = Vysledek(EET.EET.EETWeb(Config(StandIn.Url("/EEZWs/EEZWs.aspx")), Data("RZ=0" + NL)));
+      Assert.Equal("1", res["RESULT"]);
+      Assert.StartsWith("1027;", res["ERREET"]);
     }
 
     [Fact]

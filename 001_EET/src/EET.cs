@@ -52,6 +52,7 @@ namespace EET
       {
         // The "ERROR" prefix is what sets code 1026 below.
         data = "ERROR VYSTUP: " + e.Message;
+        if (e is WebException we && we.Response != null) we.Response.Close();
       }
       finally
       {
@@ -77,7 +78,7 @@ namespace EET
         else
         {
           try { doc = XDocument.Parse(data); } catch { }
-          if (doc == null)
+          if (doc == null || doc.Descendants(EETXml.nsTrzba + "Odpoved").FirstOrDefault() == null)
           {
             errEET = "1027";
             errEETtext = "Chybná struktura odpovědi XML";

@@ -261,12 +261,12 @@ namespace EET
       EETCfg.UUID = Guid.NewGuid().ToString("D");
       EETCfg.DatOdesl = DateTime.Now.ToString("yyyy-MM-ddTHH:mm:sszzz"); // "2016-09-30T16:28:10+01:00";
 
-      EETCfg.EET = FindParData(Config, "EET=");
+      EETCfg.EET = FindParData(Config, "EET=", "");
       // A third character "L" in EET turns verification mode on, but an MZ line in the data
       // overrides it: MZ=1 gives "true", and any other value clears it.
       EETCfg.Overeni = EETCfg.EET.Length > 2 && EETCfg.EET.Substring(2, 1) == "L" ? "true" : "";
       EETCfg.EETCRF = FindParData(Config, "EETCRF=");
-      EETCfg.EETURL = FindParData(Config, "EETURL=");
+      EETCfg.EETURL = FindParData(Config, "EETURL=", "");
       if (EETCfg.EETURL == "comarrtest") EETCfg.EETURL = "https://web.eet-gateway.example/EETWs/EETWs.aspx";
       string[] urlver = EETCfg.EETURL.Split(new string[] { "/" }, StringSplitOptions.None);
       EETCfg.EETURL_ver = urlver[urlver.Length - 1];
@@ -276,7 +276,7 @@ namespace EET
       if (!int.TryParse(eetTO, out EETCfg.EETTimeOutMl) || EETCfg.EETTimeOutMl <= 0) EETCfg.EETTimeOutMl = 2000; else EETCfg.EETTimeOutMl = EETCfg.EETTimeOutMl * 1000;
 
       // EETID is "provoz;dic_popl;dic_pover", and the later parts are optional.
-      var eetID = FindParData(Config, "EETID=").Split(new string[] { ";" }, StringSplitOptions.None);
+      var eetID = FindParData(Config, "EETID=", "").Split(new string[] { ";" }, StringSplitOptions.None);
       EETCfg.EETID_provoz = eetID[0];
       if (eetID.Length > 1) EETCfg.EETID_popl = eetID[1];
       if (eetID.Length > 2) EETCfg.EETID_pover = eetID[2];
@@ -331,9 +331,8 @@ namespace EET
       {
         FileStream fcreate = new FileStream(parSoubor, fileparam, FileAccess.Write, FileShare.Write);
         fcreate.Close();
-        var sw = new StreamWriter(parSoubor, true, System.Text.Encoding.Default);
-        sw.Write(parVystup);
-        sw.Close();
+        using (var sw = new StreamWriter(parSoubor, true, System.Text.Encoding.Default))
+          sw.Write(parVystup);
       }
       catch { }
     }

@@ -52,6 +52,8 @@ namespace App.EezWebService
         // Failures come back as text with this prefix instead of an exception, so callers must
         // check for it.
         vOutXML = "ERROR VYSTUP: " + ex.Message;
+        if (ex is WebException vWebEx && vWebEx.Response != null)
+          vWebEx.Response.Close();
       }
 
       finally
