@@ -23,7 +23,7 @@ namespace App.EezWebService
 
       //Promenne pro odpoved
       HttpWebResponse vHttpWebResponse = null;
-      StreamReader vResponseStreameReader = null;
+      StreamReader vResponseStreamReader = null;
 
       try
       {
@@ -43,8 +43,8 @@ namespace App.EezWebService
         // Get the response.
         vHttpWebResponse = (HttpWebResponse)vWebRequest.GetResponse();
 
-        vResponseStreameReader = new StreamReader(vHttpWebResponse.GetResponseStream());
-        vOutXML = vResponseStreameReader.ReadToEnd();
+        vResponseStreamReader = new StreamReader(vHttpWebResponse.GetResponseStream());
+        vOutXML = vResponseStreamReader.ReadToEnd();
       }
 
       catch (Exception ex)
@@ -62,8 +62,8 @@ namespace App.EezWebService
           vStream.Close();
         if (vHttpWebResponse != null)
           vHttpWebResponse.Close();
-        if (vResponseStreameReader != null)
-          vResponseStreameReader.Close();
+        if (vResponseStreamReader != null)
+          vResponseStreamReader.Close();
       }
 
 

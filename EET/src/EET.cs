@@ -88,19 +88,19 @@ namespace EET
 
       if (errEET == "0")
       {
-        var UUIDzpravyAttr = doc.Descendants(EETXml.nsTrzba + "Odpoved").FirstOrDefault();
-        var UUIDzpravyElem = UUIDzpravyAttr.Element(EETXml.nsTrzba + "Chyba");
+        var odpoved = doc.Descendants(EETXml.nsTrzba + "Odpoved").FirstOrDefault();
+        var chyba = odpoved.Element(EETXml.nsTrzba + "Chyba");
         // A Chyba element takes precedence over Potvrzeni, and its kod attribute becomes the
         // result code.
-        if (UUIDzpravyElem != null)
+        if (chyba != null)
         {
-          errEETtext = UUIDzpravyElem.Value;
-          if (UUIDzpravyElem.Attribute("kod") != null) errEET = UUIDzpravyElem.Attribute("kod").Value;
+          errEETtext = chyba.Value;
+          if (chyba.Attribute("kod") != null) errEET = chyba.Attribute("kod").Value;
         }
-        else if (UUIDzpravyAttr != null)
+        else if (odpoved != null)
         {
-          var fik = UUIDzpravyAttr.Element(EETXml.nsTrzba + "Potvrzeni");
-          if (fik.Attribute("fik") != null) resFIK = fik.Attribute("fik").Value;
+          var potvrzeni = odpoved.Element(EETXml.nsTrzba + "Potvrzeni");
+          if (potvrzeni.Attribute("fik") != null) resFIK = potvrzeni.Attribute("fik").Value;
         }
       }
 

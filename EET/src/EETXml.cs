@@ -112,10 +112,10 @@ namespace EET
 
       RSACryptoServiceProvider RSAProvider = new RSACryptoServiceProvider(2048);
       // Exporting the private key needs the Exportable flag used when loading the certificate.
-      byte[] PrivateCertificate = ((RSACryptoServiceProvider)cert.PrivateKey).ExportCspBlob(true);
+      byte[] PrivateKeyBlob = ((RSACryptoServiceProvider)cert.PrivateKey).ExportCspBlob(true);
 
       RSACryptoServiceProvider defKey = new RSACryptoServiceProvider(new CspParameters(24));
-      defKey.ImportCspBlob(PrivateCertificate);
+      defKey.ImportCspBlob(PrivateKeyBlob);
 
       RSAPKCS1SignatureFormatter RSAFormatter = new RSAPKCS1SignatureFormatter(defKey);
       RSAFormatter.SetHashAlgorithm("SHA256");
@@ -194,13 +194,13 @@ namespace EET
       }
       if (!string.IsNullOrEmpty(EETDat.Zaloha))
       {
-        XAttribute etUrceno_cerp_zuct = new XAttribute("urceno_cerp_zuct", EETDat.Zaloha);
-        eetData.Add(etUrceno_cerp_zuct);
+        XAttribute eetUrceno_cerp_zuct = new XAttribute("urceno_cerp_zuct", EETDat.Zaloha);
+        eetData.Add(eetUrceno_cerp_zuct);
       }
       if (!string.IsNullOrEmpty(EETDat.ZalZuc))
       {
-        XAttribute etCerp_zuct = new XAttribute("cerp_zuct", EETDat.ZalZuc);
-        eetData.Add(etCerp_zuct);
+        XAttribute eetCerp_zuct = new XAttribute("cerp_zuct", EETDat.ZalZuc);
+        eetData.Add(eetCerp_zuct);
       }
       // Rz "3" gives rezim 1, and any other value gives 0.
       XAttribute eetRezim = new XAttribute("rezim", EETDat.Rz == "2" ? "0" : (EETDat.Rz == "3" ? "1" : "0"));
@@ -212,13 +212,13 @@ namespace EET
       eetPkp.Add(eetPkpEncoding);
       XAttribute eetPkpCipher = new XAttribute("cipher", "RSA2048");
       eetPkp.Add(eetPkpCipher);
-      XAttribute eetPkpDigiest = new XAttribute("digest", "SHA256");
-      eetPkp.Add(eetPkpDigiest);
+      XAttribute eetPkpDigest = new XAttribute("digest", "SHA256");
+      eetPkp.Add(eetPkpDigest);
       XElement eetBkp = new XElement(nsTrzba + "bkp", EETDat.BKP);
       XAttribute eetBkpEncoding = new XAttribute("encoding", "base16");
       eetBkp.Add(eetBkpEncoding);
-      XAttribute eetBkpDigiest = new XAttribute("digest", "SHA1");
-      eetBkp.Add(eetBkpDigiest);
+      XAttribute eetBkpDigest = new XAttribute("digest", "SHA1");
+      eetBkp.Add(eetBkpDigest);
       eetKontrolniKody.Add(eetPkp);
       eetKontrolniKody.Add(eetBkp);
 
@@ -292,8 +292,8 @@ namespace EET
 
       // DOKTIM is parsed with the current culture and rewritten with its UTC offset. A value that
       // does not parse throws.
-      DateTime data = DateTime.Parse(EETDat.DokTim);
-      EETDat.DokTim = data.ToString("yyyy-MM-ddTHH:mm:sszzz"); //"2016-09-30T16:28:10+01:00";
+      DateTime datum = DateTime.Parse(EETDat.DokTim);
+      EETDat.DokTim = datum.ToString("yyyy-MM-ddTHH:mm:sszzz"); //"2016-09-30T16:28:10+01:00";
 
       EETDat.Cena = FindParData(Data, "CENA=", "").Replace(",", ".");
       // Each VAT line needs at least three ";" parts, and the first is ignored:
@@ -355,10 +355,10 @@ namespace EET
       XmlNode body = xmlVzor.GetElementsByTagName("soap:Body")[0];
       body.AppendChild(trzba);
 
-      string xmlCert = cert.PrivateKey.ToXmlString(true);
+      string xmlPrivateKey = cert.PrivateKey.ToXmlString(true);
       RSACryptoServiceProvider csp = new RSACryptoServiceProvider(new CspParameters(24));
       csp.PersistKeyInCsp = true;
-      csp.FromXmlString(xmlCert);      
+      csp.FromXmlString(xmlPrivateKey);      
 
       var signedXml = new SignedXmlWithId(xmlVzor);
       signedXml.SigningKey = csp;
