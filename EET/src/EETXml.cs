@@ -110,7 +110,6 @@ namespace EET
       // id_pokl, porad_cis, dat_trzby and celk_trzba attributes written below.
       string sKey = EETCfg.EETID_popl + "|" + EETCfg.EETID_provoz + "|" + EETDat.Pokl + "|" + EETDat.DokCis + "|" + EETDat.DokTim + "|" + EETDat.Cena;
 
-      RSACryptoServiceProvider RSAProvider = new RSACryptoServiceProvider(2048);
       // Exporting the private key needs the Exportable flag used when loading the certificate.
       byte[] PrivateKeyBlob = ((RSACryptoServiceProvider)cert.PrivateKey).ExportCspBlob(true);
 
@@ -232,18 +231,15 @@ namespace EET
       XmlDocument trzba = new XmlDocument();
       trzba.LoadXml(eetBody.ToString());
 
-      var trzbaXml = trzba.DocumentElement;
-
       // SignedXml must have this URI mapped to a signature description before it can compute the
       // rsa-sha256 SignatureMethod set in EETPodpis.sign.
       CryptoConfig.AddAlgorithm(typeof(RSAPKCS1SHA256SignatureDescription), "http://www.w3.org/2001/04/xmldsig-more#rsa-sha256");
-      var res = EETPodpis.sign(trzbaXml, cert);
+      var res = EETPodpis.sign(trzba.DocumentElement, cert);
 
       StringWriter sw = new StringWriter();
       XmlTextWriter xw = new XmlTextWriter(sw);
       res.WriteTo(xw);
-      var resStr = sw.ToString();
-      return resStr;
+      return sw.ToString();
     }
 
     /// <summary>
